@@ -39,7 +39,7 @@ namespace LogFileTool
 		{
 			DateTime currentTime = DateTime.Now;
 			string logFileName = "";
-			string logPath = Directory.GetCurrentDirectory()+"\\Log\\";
+			string logPath = Path.Combine(Directory.GetCurrentDirectory(), "Log") + Path.DirectorySeparatorChar;
 			
 			switch(fType)
 			{

@@ -69,11 +69,13 @@ namespace GenericServiceNamespace
 			else
 			{
 				LogFile.lFile.Log("Trial version detected. Please purchase Service64 license at www.vendor.example.");
+				NotificationHandler("Service64", "Trial version detected. Please purchase Service64 license at www.vendor.example.");
 			}			
 		}
 
 		public void CheckLicense()
 		{
+			LogFile.lFile.Log("Trial version: " + NumberOfProcesses + " of " + TrialVersionMax + " instances started.");
 		}
 		
 		public void CreateFileWatcher(string sPath, string sFilter)
@@ -146,7 +148,7 @@ namespace GenericServiceNamespace
 		
 		private void LogFileCleanup()
 		{
-			string LogPath = Directory.GetCurrentDirectory() + "\\Log\\";
+			string LogPath = Path.Combine(Directory.GetCurrentDirectory(), "Log");
 			string[] LogFileList = Directory.GetFiles(LogPath);
 			
 			// Get the current date.
@@ -184,7 +186,7 @@ namespace GenericServiceNamespace
 		///////////////////////////////////////////////////////////////////////////////
 		public void MainLoop()
 		{
-			string strServicePath     = GenericServiceMain.ApplicationPath + "\\Service64.ini";
+			string strServicePath     = Path.Combine(GenericServiceMain.ApplicationPath, "Service64.ini");
 			
 			/////
 			//
