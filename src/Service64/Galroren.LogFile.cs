@@ -133,6 +133,8 @@ namespace LogFileTool
 			DateTime currentTime = DateTime.Now;
 			string strLogMessage = "" ;
 
+			if(!LogFileOpen)
+				return;
 			strLogMessage = String.Format("{0:yyyy-MM-dd HH:mm:ss}", currentTime) + " - " + message;
 			sWriter.WriteLine(strLogMessage);
 			sWriter.Flush();
@@ -140,6 +142,8 @@ namespace LogFileTool
 		
 		public void Close()
 		{
+			if(!LogFileOpen)
+				return;
 			sWriter.WriteLine(" ");
 			sWriter.Flush();
 			sWriter.Close();

@@ -405,7 +405,6 @@ namespace GenericServiceNamespace
 			catch(Exception e)
 			{
 				LogFile.lFile.Log("ERROR: Unable to send e-mail: \n\t" + e.ToString());
-				Environment.Exit(1);
 			}
 		}
 	}

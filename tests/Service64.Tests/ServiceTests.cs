@@ -149,14 +149,17 @@ public class ServiceTests
 		}
 		finally
 		{
-			LogFile.lFile.Close();
 			server.Kill();
 		}
 		string mail = server.StandardOutput.ReadToEnd();
+		// With the mail server gone, the failed send is logged and the service goes on.
+		worker.MainLoop();
+		LogFile.lFile.Close();
 
 		string log = Log(dir);
 		Assert.Equal(50, Count(log, "Starting instance of application"));
-		Assert.EndsWith(TrialNotice, log.Trim());
+		Assert.True(log.LastIndexOf("Starting instance") < log.IndexOf(TrialNotice));
+		Assert.Contains("ERROR: Unable to send e-mail", log);
 		Assert.Equal(1, Count(mail, "To: admin@localhost"));
 		Assert.Equal(1, Count(mail, "To: ops@localhost"));
 		Assert.Equal(2, Count(mail, TrialNotice));
@@ -192,6 +195,12 @@ public class ServiceTests
 		log.Close();
 		string text = File.ReadAllText(Path.Combine(dir, "Log", "out " + DateTime.Now.ToString("yyyyMMdd") + ".log"));
 		Assert.Matches(@"\n\d{4}-\d\d-\d\d \d\d:\d\d:\d\d - hello", text);
+
+		// A log file that cannot be opened drops the lines and does not throw.
+		Directory.CreateDirectory(Path.Combine(dir, "Log", "locked.log"));
+		log = new LogFile("locked", LogNameType.PathAndAppendLogExt);
+		log.Log("lost");
+		log.Close();
 	}
 
 	[Fact]
