@@ -53,7 +53,7 @@ namespace IniFileControlTool
 		{
 			
 			StringBuilder temp = new StringBuilder(255);
-			int i = GetPrivateProfileString(Section, Key, DefaultValue, temp, 255, this.path);
+			GetPrivateProfileString(Section, Key, DefaultValue, temp, 255, this.path);
 			return temp.ToString();
 		}
 	}

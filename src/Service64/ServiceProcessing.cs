@@ -141,9 +141,7 @@ namespace GenericServiceNamespace
 				LogFile.lFile.Log("\n\n" + sOut + "\n");
 			}
 			
-			int iExitCode = process.ExitCode;
-
-			return iExitCode;
+			return process.ExitCode;
 		}
 		
 		private void LogFileCleanup()
