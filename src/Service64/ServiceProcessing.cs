@@ -184,19 +184,19 @@ namespace GenericServiceNamespace
 		///////////////////////////////////////////////////////////////////////////////
 		public void MainLoop()
 		{
-			string strServicePath     = Path.Combine(GenericServiceMain.ApplicationPath, "Service64.ini");
+			string strINIPath         = Path.Combine(GenericServiceMain.ApplicationPath, "Service64.ini");
 			
 			/////
 			//
 			// Re-read configuration file?
 			//
-			DateTime TempTime = File.GetLastWriteTime(strServicePath);
+			DateTime TempTime = File.GetLastWriteTime(strINIPath);
 			if(TempTime != iLastConfigurationRead)
 			{
 				LogFile.lFile.Log("");
 				LogFile.lFile.Log("Re-reading configuration file --- ");
 				
-				int iErrorCode = ReadConfigurationFile(strServicePath);
+				int iErrorCode = ReadConfigurationFile(strINIPath);
 				
 				if(iErrorCode != 0) // Error in reading configuration file.
 				{
@@ -284,13 +284,13 @@ namespace GenericServiceNamespace
 		{
 			// Read ProcessingIntervalInMinutes
 			string strTemp = ini.IniReadValue("General", "ProcessingIntervalInMinutes", "3");
-			bool bR1 = Int32.TryParse(strTemp, out ProcessingIntervalInMinutes);
-			if(!bR1)
+			bool bIntervalParsed = Int32.TryParse(strTemp, out ProcessingIntervalInMinutes);
+			if(!bIntervalParsed)
 				ProcessingIntervalInMinutes = 60;
 			
 			strTemp = ini.IniReadValue("General", "DaysOfLogFilesToKeep", "3");
-			bool bRK = Int32.TryParse(strTemp, out DaysOfLogFilesToKeep);
-			if(!bRK)
+			bool bDaysParsed = Int32.TryParse(strTemp, out DaysOfLogFilesToKeep);
+			if(!bDaysParsed)
 				DaysOfLogFilesToKeep = 3;
 			
 			return 0;
